@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 
 namespace GarlaTia
 {
@@ -16,6 +17,12 @@ namespace GarlaTia
         /// again below.
         /// </summary>
         public const string kTextFileWatchPath = "*.txt.???";
+        /// <summary>
+        /// The id and name of the Pickup Zone's entry in the list devices see. No item has this id,
+        /// as item ids are numbers.
+        /// </summary>
+        public const string kPickupZoneFileId = "PickupZone";
+        public const string kPickupZoneFileName = "Pickup Zone";
 
         private List<FileItem> fileItems = new List<FileItem>();
         private DirectoryInfo fileDir;
@@ -91,6 +98,75 @@ namespace GarlaTia
         public string GetFolderPath()
         {
             return fileDir.FullName;
+        }
+
+        /// <summary>
+        /// The item's own file in the folder: for a pickup file the shortcut, not its target.
+        /// </summary>
+        public string GetFilePath(FileItem item)
+        {
+            return fileDir.FullName + "\\" + item.Filename;
+        }
+
+        /// <summary>
+        /// The list a NEO device sees: the Pickup Zone while it holds text, then each available
+        /// file that still exists, by its shown name. Key is the entry's 1-based position.
+        /// </summary>
+        public NEOFileList GetNEOFileList(string pickupZoneText)
+        {
+            List<FileDescription> descs = new List<FileDescription>();
+            if (!string.IsNullOrEmpty(pickupZoneText))
+            {
+                FileDescription zone = new FileDescription();
+                zone.Id = kPickupZoneFileId;
+                zone.Name = kPickupZoneFileName;
+                zone.Date = string.Empty;
+                descs.Add(zone);
+            }
+
+            List<FileItem> items = new List<FileItem>(fileItems);
+            items.Sort((a, b) => string.Compare(a.FilenameDisplay(), b.FilenameDisplay(), StringComparison.CurrentCultureIgnoreCase));
+            foreach (FileItem item in items)
+            {
+                // Exists was read when the item was made, so the target is looked up again.
+                string path = FileUtils.ResolveFilePath(GetFilePath(item));
+                if (item.IsAvailable && item.Exists && path.Length > 0)
+                {
+                    FileDescription desc = new FileDescription();
+                    desc.Id = item.id;
+                    desc.Name = item.FilenameDisplay();
+                    desc.Date = File.GetLastWriteTime(path).ToString("yyyy-MM-dd HH:mm");
+                    descs.Add(desc);
+                }
+            }
+
+            FileDescription[] result = descs.ToArray();
+            for (int i = 0; i < result.Length; i++)
+            {
+                result[i].Key = (i + 1).ToString();
+            }
+            return new NEOFileList(result);
+        }
+
+        /// <summary>
+        /// The text of the item's file, a shortcut followed to its target. Null for an unknown id
+        /// or a file that cannot be read.
+        /// </summary>
+        public string ReadFileText(string id)
+        {
+            FileItem item = GetFileItemById(id, false);
+            if (item == null)
+                return null;
+
+            try
+            {
+                return File.ReadAllText(FileUtils.ResolveFilePath(GetFilePath(item)), Encoding.Default);
+            }
+            catch (Exception e)
+            {
+                ClientLogging.Instance.LogException(e);
+                return null;
+            }
         }
 
         public FileItem GetFileItemById(string id)

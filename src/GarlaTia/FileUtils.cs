@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Diagnostics;
 
@@ -31,6 +33,7 @@ namespace GarlaTia
         /// </summary>
         public const string kBadFileChars = "[\\\\/:\\*\\?\"<>\\|]";
         public static char kDirSeparator = Path.DirectorySeparatorChar;
+        public const string kFilenameRequiredMessage = "The file must be named before sending";
 
         public static WshShellClass wshShell = new WshShellClass();
         /// <summary>
@@ -242,6 +245,46 @@ namespace GarlaTia
             }
 
             return skippedFiles.ToArray();
+        }
+
+        /// <summary>
+        /// Saves the text a device sent into folder and returns the new file's path. Characters
+        /// Windows forbids are replaced. An unnamed file is refused when a name is required, else
+        /// it takes the first free anonymous name. Nothing is overwritten.
+        /// </summary>
+        public static string SaveReceivedFile(string folder, string filename, string text, bool requireFilename, bool addDate)
+        {
+            string name = Regex.Replace(filename.Trim(), kBadFileChars, "_");
+            string date = addDate ? " " + DateTime.Now.ToString("yyyy-MM-dd") : string.Empty;
+
+            if (name.Length == 0)
+            {
+                if (requireFilename)
+                    throw new ArgumentException(kFilenameRequiredMessage);
+
+                int number = 1;
+                while (File.Exists(folder + kFolderSeperator + kAnonymousFilePrefix + number + date + kTextFileExt))
+                    number++;
+                name = kAnonymousFilePrefix + number;
+            }
+
+            string path = GetFreeFilePath(folder, name + date, kTextFileExt);
+            File.WriteAllText(path, text, Encoding.Default);
+            return path;
+        }
+
+        /// <summary>
+        /// folder\name plus ext, or, when a file has that name already, the first free of "name 2",
+        /// "name 3" and so on.
+        /// </summary>
+        public static string GetFreeFilePath(string folder, string name, string ext)
+        {
+            string path = folder + kFolderSeperator + name + ext;
+            for (int number = 2; File.Exists(path); number++)
+            {
+                path = folder + kFolderSeperator + name + " " + number + ext;
+            }
+            return path;
         }
 
         public static void LaunchFilePath(string filepath)

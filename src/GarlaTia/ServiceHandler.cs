@@ -5,6 +5,8 @@ using System.Windows.Forms;
 
 namespace GarlaTia
 {
+    public delegate void DroppedServerConnectionDelegate();
+
     /// <summary>
     /// Passes relay messages to one DeviceSession per device address and sends back each session's
     /// immediate response.

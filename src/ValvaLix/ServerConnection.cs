@@ -46,6 +46,8 @@ namespace ValvaLix
         private int mMessageInsertSequence;
         #endregion
         #region delegates
+        public delegate void DataReadyDelegate();
+        public delegate void DroppedConnectionDelegate();
         #endregion
         #region EventNotifiers
         /// <summary>

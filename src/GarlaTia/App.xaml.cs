@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace GarlaTia
+{
+    public partial class App : Application
+    {
+    }
+}
