@@ -809,7 +809,7 @@ namespace ValvaLix
                     {
                         try
                         {
-                            aSocket.Shutdown(SocketShutdown.Both);
+                            // No Shutdown first: it throws on a socket no longer connected.
                             aSocket.Close();
                             if (aSelf.mDroppedConnectionDelegates != null)
                                 aSelf.mDroppedConnectionDelegates();
