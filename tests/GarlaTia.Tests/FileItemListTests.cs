@@ -10,18 +10,6 @@ namespace GarlaTia.Tests
 {
     public class FileItemListTests
     {
-        private static bool WaitFor(Func<bool> condition)
-        {
-            DateTime deadline = DateTime.Now.AddSeconds(5);
-            while (!condition())
-            {
-                if (DateTime.Now > deadline)
-                    return false;
-                Thread.Sleep(20);
-            }
-            return true;
-        }
-
         [Fact]
         public void FirstScanKeepsTextFilesAndShortcutsOnly()
         {
@@ -66,13 +54,13 @@ namespace GarlaTia.Tests
             File.WriteAllText(Path.Combine(folder, "new.txt"), "x");
 
             // Events arrive in order, so anything reported for the earlier files comes first.
-            Assert.True(WaitFor(() => created.Contains("new.txt")));
+            Assert.True(TestFolders.WaitFor(() => created.Contains("new.txt")));
             Assert.Equal(new[] { "new.txt" }, created);
             Assert.Equal("File 1", list.GetFileItemByName("new.txt", false).AnonymousName);
 
             File.Delete(Path.Combine(folder, "new.txt"));
 
-            Assert.True(WaitFor(() => removed.Contains("new.txt")));
+            Assert.True(TestFolders.WaitFor(() => removed.Contains("new.txt")));
             Assert.Null(list.GetFileItemByName("new.txt", false));
 
             list.EnableRaisingEvents(false);
@@ -80,7 +68,7 @@ namespace GarlaTia.Tests
             list.EnableRaisingEvents(true);
             File.WriteAllText(Path.Combine(folder, "last.txt"), "x");
 
-            Assert.True(WaitFor(() => created.Contains("last.txt")));
+            Assert.True(TestFolders.WaitFor(() => created.Contains("last.txt")));
             Assert.Equal(new[] { "new.txt", "last.txt" }, created);
             Assert.Equal(new[] { "new.txt" }, removed);
         }

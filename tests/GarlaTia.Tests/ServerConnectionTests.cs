@@ -42,22 +42,10 @@ namespace GarlaTia.Tests
                 + Encoding.UTF8.GetByteCount(body) + "\r\n\r\n" + body;
         }
 
-        private static bool WaitFor(Func<bool> condition)
-        {
-            DateTime deadline = DateTime.Now.AddSeconds(5);
-            while (!condition())
-            {
-                if (DateTime.Now > deadline)
-                    return false;
-                Thread.Sleep(20);
-            }
-            return true;
-        }
-
         private static List<HTTPMessage> Receive(ServerConnection connection, int count)
         {
             List<HTTPMessage> messages = new List<HTTPMessage>();
-            WaitFor(() =>
+            TestFolders.WaitFor(() =>
             {
                 HTTPMessage message = connection.GetNextMessage();
                 if (message != null)
@@ -150,7 +138,7 @@ namespace GarlaTia.Tests
                 Assert.Equal("/first", messages[0].mRequestResource);
                 Assert.Equal("/second", messages[1].mRequestResource);
                 Assert.Equal("00:11:22:33:44:66", messages[1].GetHeaderValue("Device-Address", ""));
-                Assert.True(WaitFor(() => dataReady > 0));
+                Assert.True(TestFolders.WaitFor(() => dataReady > 0));
             }
         }
 
@@ -217,7 +205,7 @@ namespace GarlaTia.Tests
             socket.LingerState = new LingerOption(true, 0);
             socket.Close();
 
-            Assert.True(WaitFor(() => dropped > 0));
+            Assert.True(TestFolders.WaitFor(() => dropped > 0));
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 // ServerConnection's wait handles are static and the stand-in server's port is fixed.
@@ -36,6 +37,22 @@ namespace GarlaTia.Tests
             string path = Path.Combine(Path.GetTempPath(), "GarlaTia.Tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(path);
             return path;
+        }
+
+        /// <summary>
+        /// Polls for what another thread (a socket or a folder watcher) brings about; false when
+        /// it has not come within five seconds.
+        /// </summary>
+        internal static bool WaitFor(Func<bool> condition)
+        {
+            DateTime deadline = DateTime.Now.AddSeconds(5);
+            while (!condition())
+            {
+                if (DateTime.Now > deadline)
+                    return false;
+                Thread.Sleep(20);
+            }
+            return true;
         }
     }
 }
