@@ -99,6 +99,8 @@ namespace GarlaTia
       {
         sb.AppendLine(loc.Serialize());
       }
+      // The per-user folder may not exist on first run.
+      Directory.CreateDirectory(FileUtils.GetGarlaTiaApplicationDataFolder());
       // Replaces the whole file, so entries removed from the list disappear from it.
       File.WriteAllText(prefsFile, sb.ToString(), Encoding.Default);
     }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -6,13 +7,12 @@ namespace GarlaTia.Tests
 {
     public class FavoritesTests
     {
-        private static readonly string FavoritesFile =
-            FileUtils.GetGarlaTiaApplicationDataFolder() + "\\com.pelrovex.garlatia.favorites.prefs";
-
+        /// <summary>
+        /// Each test starts as a first run: a new user folder, without the program's own folder.
+        /// </summary>
         public FavoritesTests()
         {
-            Directory.CreateDirectory(FileUtils.GetGarlaTiaApplicationDataFolder());
-            File.Delete(FavoritesFile);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TestFolders.NewFolder());
         }
 
         private static Location NewLocation(LocationKind kind, string name, string path)
@@ -42,7 +42,8 @@ namespace GarlaTia.Tests
         [Fact]
         public void ReadingSkipsBadLinesAndFiltersAndSortsByKind()
         {
-            File.WriteAllLines(FavoritesFile, new[]
+            Directory.CreateDirectory(FileUtils.GetGarlaTiaApplicationDataFolder());
+            File.WriteAllLines(FileUtils.GetGarlaTiaApplicationDataFolder() + "\\com.pelrovex.garlatia.favorites.prefs", new[]
             {
                 "web\tZoo\thttp://zoo",
                 "folder\tMaps\t/maps",
