@@ -318,7 +318,12 @@ namespace GarlaTia
         {
             System.Windows.Forms.FolderBrowserDialog dialog = new System.Windows.Forms.FolderBrowserDialog();
             dialog.Description = "Select the folder to save the received files in.";
-            if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+            // Kept opaque while the dialog has the focus, as the main window's own dialogs do, so
+            // the pill timer does not hide the window under it.
+            MainScreenCanGoTransparent = false;
+            System.Windows.Forms.DialogResult result = dialog.ShowDialog();
+            MainScreenCanGoTransparent = true;
+            if (result != System.Windows.Forms.DialogResult.OK)
                 return;
 
             foreach (string id in ids)
