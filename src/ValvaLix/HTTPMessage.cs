@@ -49,6 +49,9 @@ namespace ValvaLix
             mResponseStatusMessage = "";
             mMsgType = eMessageType.unknown;
             mHeaders = new Dictionary<string, string>();
+            mBody = null;
+            mContentByteLen = 0;
+            mContentCharLen = 0;
         }
 
         /// <summary>
@@ -82,7 +85,8 @@ namespace ValvaLix
             {
                 throw new ArgumentException("Message does not have a complete HTTP header");
             }
-            messageTypeParams = headerLines[0].Split(' ');
+            // At most three parts, so a status message of several words stays whole.
+            messageTypeParams = headerLines[0].Split(new char[] { ' ' }, 3);
             // Only POST is recognized as a request. Any other method falls through to the
             // unknown-type exception.
             if (messageTypeParams[0] == "POST")
@@ -128,8 +132,8 @@ namespace ValvaLix
                     // A repeated header name makes Add throw, so duplicate headers reject the
                     // message.
                     mHeaders.Add(key, value);
-                    // The key match is case-sensitive.
-                    if (key == "Content-Length")
+                    // Header names are case-insensitive.
+                    if (string.Equals(key, "Content-Length", StringComparison.OrdinalIgnoreCase))
                     {
                         if (!int.TryParse(value, out contentLength) || contentLength < 0)
                         {
@@ -154,7 +158,7 @@ namespace ValvaLix
                 // parsing waits for more data.
                 if (bodyByteLength == mContentByteLen)
                 {
-                    mBody = allContent.Trim();
+                    mBody = allContent;
                     mContentCharLen = mBody.Length;
                 }
                 else if (bodyByteLength > mContentByteLen)
@@ -163,9 +167,9 @@ namespace ValvaLix
                     int fullLength = enc.GetByteCount(inMessage);
                     byte[] fullBytes = new byte[fullLength];
                     fullBytes = enc.GetBytes(inMessage);
-                    // Treats the header's char position as a byte offset, which holds while the
-                    // header text is single-byte.
-                    j = splitIndex + 4;
+                    // The body starts after the header's bytes, which may be more than its
+                    // characters.
+                    j = enc.GetByteCount(inMessage.Substring(0, splitIndex + 4));
                     if (j + mContentByteLen < fullLength)
                     {
                         mBody = enc.GetString(fullBytes, j, mContentByteLen);
@@ -186,7 +190,7 @@ namespace ValvaLix
             }
             else
             {
-                j = fullHeader.Length + 4;
+                j = enc.GetByteCount(inMessage.Substring(0, splitIndex + 4));
                 int messageLength = enc.GetByteCount(inMessage);
                 if (messageLength > j)
                 {

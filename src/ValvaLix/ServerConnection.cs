@@ -41,6 +41,10 @@ namespace ValvaLix
         private string mAppId;
         private string mAppName;
         private string mHandlerPort;
+        /// <summary>
+        /// The socket the receive loop runs on, so a second StartReceiving does not start another.
+        /// </summary>
+        private Socket mReceivingSocket;
         private volatile Queue mReceivedMessages;
         public volatile Queue mSendMessages;
         private int mMessageInsertSequence;
@@ -673,7 +677,7 @@ namespace ValvaLix
             try
             {
                 Socket aSocket = null;
-                aSelf = inResult as ServerConnection;
+                aSelf = inResult.AsyncState as ServerConnection;
                 if (aSelf != null)
                 {
                     aSocket = aSelf.mSocket;
@@ -690,6 +694,8 @@ namespace ValvaLix
                 {
                     aSelf.mLastError = exc.Message;
                 }
+                // A failed connect also wakes the waiter, which then finds the socket unconnected.
+                sConnectDone.Set();
             }
         }
 
@@ -726,6 +732,9 @@ namespace ValvaLix
         /// </summary>
         private void StartReceiving()
         {
+            if (mReceivingSocket == mSocket)
+                return;
+            mReceivingSocket = mSocket;
             try
             {
                 SocketStateObject aSOSO = new SocketStateObject(mSocket,
@@ -852,6 +861,7 @@ namespace ValvaLix
                 // A null or empty message is not queued.
                 if (!String.IsNullOrEmpty(inData))
                 {
+                    string aOutGoingMessage = null;
                     lock (mSendMessages.SyncRoot)
                     {
                         try
@@ -865,12 +875,7 @@ namespace ValvaLix
                             //---------------------------
                             if (sSendDone.WaitOne(100, true))
                             {
-                                string aOutGoingMessage = (string)this.mSendMessages.Dequeue();
-                                if (aOutGoingMessage != null && aOutGoingMessage.Length > 0)
-                                {
-                                    SocketError aOutError;
-                                    SendData(aOutGoingMessage, out aOutError);
-                                }
+                                aOutGoingMessage = (string)this.mSendMessages.Dequeue();
                             }
                             else
                             {
@@ -883,6 +888,13 @@ namespace ValvaLix
                             LogTraffic(mLastError);
                             success = false;
                         }
+                    }
+                    // Sent outside the lock, which DataSendCallback takes to dequeue the next
+                    // message.
+                    if (aOutGoingMessage != null && aOutGoingMessage.Length > 0)
+                    {
+                        SocketError aOutError;
+                        success = SendData(aOutGoingMessage, out aOutError);
                     }
                 }
             }
@@ -1045,6 +1057,9 @@ namespace ValvaLix
                     mSocket.Disconnect(false);
                     mSocket.Close();
                 }
+                // A socket that failed to connect or was dropped is closed too.
+                else if (mSocket != null)
+                    mSocket.Close();
             }
             catch
             {

@@ -54,6 +54,12 @@ namespace GarlaTia.Tests
             Assert.Equal("héllo wörld", message.mBody);
             Assert.Equal(13, message.GetContentByteLength());
             Assert.Equal(11, message.GetContentCharLength());
+
+            // Header names are case-insensitive.
+            rest = message.ConsumeMessage("POST /r HTTP/1.1\r\ncontent-length: 4\r\n\r\nbody");
+
+            Assert.Equal("", rest);
+            Assert.Equal("body", message.mBody);
         }
 
         [Fact]
@@ -62,17 +68,19 @@ namespace GarlaTia.Tests
             string second = Frame("POST /second HTTP/1.1", "two");
             HTTPMessage message = new HTTPMessage();
 
-            string rest = message.ConsumeMessage(Frame("POST /first HTTP/1.1", "ünë") + second);
+            // A header of more bytes than characters.
+            string rest = message.ConsumeMessage(Frame("POST /première HTTP/1.1", "ünë") + second);
 
             Assert.Equal("ünë", message.mBody);
             Assert.Equal(second, rest);
 
             // Without Content-Length the message has no body: all after the blank line is left.
-            message = new HTTPMessage();
-            rest = message.ConsumeMessage("POST /first HTTP/1.1\r\nRequest-ID: 1\r\n\r\n" + second);
+            // The same instance keeps nothing of the last message.
+            rest = message.ConsumeMessage("POST /première HTTP/1.1\r\nRequest-ID: 1\r\n\r\n" + second);
 
             Assert.True(message.ValidMessage);
             Assert.Null(message.mBody);
+            Assert.Equal(0, message.GetContentByteLength());
             Assert.Equal(second, rest);
         }
 

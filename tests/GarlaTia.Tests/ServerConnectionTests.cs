@@ -174,6 +174,20 @@ namespace GarlaTia.Tests
         }
 
         [Fact]
+        public void BeginSendDataReportsSentMessage()
+        {
+            ServerConnection connection = NewConnection();
+            using (Socket socket = ConnectToOwnListener(connection))
+            {
+                Assert.True(connection.BeginSendData("HTTP/1.1 200 OK\r\n\r\n"));
+
+                byte[] buffer = new byte[100];
+                socket.ReceiveTimeout = 5000;
+                Assert.Equal("HTTP/1.1 200 OK\r\n\r\n", Encoding.UTF8.GetString(buffer, 0, socket.Receive(buffer)));
+            }
+        }
+
+        [Fact]
         public void SocketOnlyConnectionGetsAccessPointsWithoutRegistering()
         {
             StartServer();
