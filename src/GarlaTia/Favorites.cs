@@ -102,7 +102,8 @@ namespace GarlaTia
       // The per-user folder may not exist on first run.
       Directory.CreateDirectory(FileUtils.GetGarlaTiaApplicationDataFolder());
       // Replaces the whole file, so entries removed from the list disappear from it.
-      File.WriteAllText(prefsFile, sb.ToString(), Encoding.Default);
+      // UTF-8, which File.ReadAllLines reads back, so names and paths keep every character.
+      File.WriteAllText(prefsFile, sb.ToString(), Encoding.UTF8);
     }
 
   }

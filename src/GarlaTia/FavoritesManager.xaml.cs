@@ -452,7 +452,7 @@ namespace GarlaTia
     /// </summary>
     private void lstFavorites_LayoutUpdated(object sender, EventArgs e)
     {
-      var prop = DependencyPropertyDescriptor.FromProperty(Control.ForegroundProperty, typeof(Brush));
+      var prop = DependencyPropertyDescriptor.FromProperty(Control.ForegroundProperty, typeof(ListViewItem));
       for (int i = 0; i < this.lstFavorites.Items.Count; i++)
       {
         ListViewItem container = this.lstFavorites.ItemContainerGenerator.ContainerFromIndex(i) as ListViewItem;

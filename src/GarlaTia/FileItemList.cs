@@ -24,6 +24,10 @@ namespace GarlaTia
         public const string kPickupZoneFileId = "PickupZone";
         public const string kPickupZoneFileName = "Pickup Zone";
 
+        /// <summary>
+        /// The watcher changes the list on its own thread while others read it, so each use of the
+        /// list holds its lock.
+        /// </summary>
         private List<FileItem> fileItems = new List<FileItem>();
         private DirectoryInfo fileDir;
         private FileSystemWatcher fileSystemWatcher;
@@ -82,9 +86,12 @@ namespace GarlaTia
         {
             List<FileItem> result = new List<FileItem>(fileItems.Count);
 
-            foreach (FileItem item in fileItems)
+            lock (fileItems)
             {
-                result.Add((FileItem)item.Clone());
+                foreach (FileItem item in fileItems)
+                {
+                    result.Add((FileItem)item.Clone());
+                }
             }
 
             return result;
@@ -124,7 +131,11 @@ namespace GarlaTia
                 descs.Add(zone);
             }
 
-            List<FileItem> items = new List<FileItem>(fileItems);
+            List<FileItem> items;
+            lock (fileItems)
+            {
+                items = new List<FileItem>(fileItems);
+            }
             items.Sort((a, b) => string.Compare(a.FilenameDisplay(), b.FilenameDisplay(), StringComparison.CurrentCultureIgnoreCase));
             foreach (FileItem item in items)
             {
@@ -178,12 +189,15 @@ namespace GarlaTia
         {
             FileItem result = null;
 
-            foreach (FileItem item in fileItems)
+            lock (fileItems)
             {
-                if (item.id.CompareTo(id) == 0)
+                foreach (FileItem item in fileItems)
                 {
-                    result = item;
-                    break;
+                    if (item.id.CompareTo(id) == 0)
+                    {
+                        result = item;
+                        break;
+                    }
                 }
             }
             if (result != null)
@@ -200,13 +214,18 @@ namespace GarlaTia
         {
             FileItem result = null;
 
-            foreach (FileItem item in fileItems)
+            lock (fileItems)
             {
-                // A stored shortcut matches either its own name or its name without ".lnk".
-                if (item.Filename.CompareTo(name) == 0 || item.Filename.CompareTo(name + ".lnk") == 0)
+                foreach (FileItem item in fileItems)
                 {
-                    result = item;
-                    break;
+                    // A stored shortcut matches either its own name or its name without ".lnk". An
+                    // item of the name itself wins over a shortcut of that name.
+                    if (item.Filename.CompareTo(name) == 0 || (result == null && item.Filename.CompareTo(name + ".lnk") == 0))
+                    {
+                        result = item;
+                        if (item.Filename.CompareTo(name) == 0)
+                            break;
+                    }
                 }
             }
             if (result != null)
@@ -339,7 +358,10 @@ namespace GarlaTia
 
         public void Add(FileItem item, bool withCallback)
         {
-            fileItems.Add(item);
+            lock (fileItems)
+            {
+                fileItems.Add(item);
+            }
             // Only watcher-driven adds pass true. Even then the callback fires only while events
             // are enabled.
             if (withCallback == true && FileItemCallbackCreated != null && fileSystemWatcher.EnableRaisingEvents == true)
@@ -348,9 +370,12 @@ namespace GarlaTia
 
         public void RemoveAndNotify(FileItem item)
         {
-            if (fileItems.Contains(item))
+            lock (fileItems)
             {
-                fileItems.Remove(item);
+                if (fileItems.Contains(item))
+                {
+                    fileItems.Remove(item);
+                }
             }
             // The removed callback fires even when the item was not in the list.
             if (FileItemCallbackRemoved != null && fileSystemWatcher.EnableRaisingEvents == true)

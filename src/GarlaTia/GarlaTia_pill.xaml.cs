@@ -212,14 +212,16 @@ namespace GarlaTia
             {
                 bFileReceived = true;
                 RightFileReceiveZone.Source = imRightDropZoneFull;
+                // Set in every state: the shared storyboard replays the highlight when the pill
+                // next closes, and it must then grow, not shrink.
+                pillGridFilesReceivedHighlightAnimation.From = 0;
+                pillGridFilesReceivedHighlightAnimation.To = FILE_RECVD_HIGHLIGHT_WIDTH;
                 // The highlight strip is only animated while closed; when open, the full zone
                 // image alone shows new files.
                 if (GarlaTiaPillState == pill_state.psClosed)
                 {
                     MidPillHiLight.Visibility = Visibility.Visible;
 
-                    pillGridFilesReceivedHighlightAnimation.From = 0;
-                    pillGridFilesReceivedHighlightAnimation.To = FILE_RECVD_HIGHLIGHT_WIDTH;
                     StartPillAnimations();
                 }
             }
@@ -228,13 +230,12 @@ namespace GarlaTia
                 bFileReceived = false;
                 RightFileReceiveZone.Source = imRightDropZone;
 
-
+                // Shrinks the highlight from 6 back to 0, now or when the pill next closes; its
+                // Hidden visibility is restored when a closing animation completes.
+                pillGridFilesReceivedHighlightAnimation.From = FILE_RECVD_HIGHLIGHT_WIDTH;
+                pillGridFilesReceivedHighlightAnimation.To = 0;
                 if (GarlaTiaPillState == pill_state.psClosed)
                 {
-                    // Shrinks the highlight from 6 back to 0; its Hidden visibility is restored
-                    // when a closing animation completes.
-                    pillGridFilesReceivedHighlightAnimation.From = FILE_RECVD_HIGHLIGHT_WIDTH;
-                    pillGridFilesReceivedHighlightAnimation.To = 0;
                     StartPillAnimations();
                 }
             }

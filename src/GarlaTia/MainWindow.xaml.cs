@@ -29,9 +29,9 @@ namespace GarlaTia
             element.SetValue(AnimationRectangleProperty, value);
         }
 
-        public static Boolean GetAnimationRectangleProperty(UIElement element)
+        public static Rect GetAnimationRectangleProperty(UIElement element)
         {
-            return (bool)element.GetValue(AnimationRectangleProperty);
+            return (Rect)element.GetValue(AnimationRectangleProperty);
         }
 
         private static void AnimationRectangleChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -862,9 +862,18 @@ namespace GarlaTia
             if (this.lstReceivedFiles.Dispatcher.CheckAccess())
             {
                 // The box is looked up by id. GetReceivedFileCustomCheckBox returns null when no
-                // box has that id.
+                // box has that id, and a change for an id that is not listed is ignored.
                 CustomCheckBox box = GetReceivedFileCustomCheckBox(item);
-                CopyFileItemIntoCustomCheckbox(item, box);
+                if (box != null)
+                {
+                    CopyFileItemIntoCustomCheckbox(item, box);
+                    // As when the box was added, anonymous mode keeps the student's file name
+                    // hidden.
+                    if (uxHandler.AnonymousMode)
+                    {
+                        box.Filename = item.AnonymousName;
+                    }
+                }
             }
             else
             {
@@ -1439,7 +1448,9 @@ namespace GarlaTia
             if (lstPickupFiles.Dispatcher.CheckAccess())
             {
                 CustomCheckBox box = GetPickupFileCustomCheckBox(item);
-                CopyFileItemIntoCustomCheckbox(item, box);
+                // A change for an id that is not listed is ignored.
+                if (box != null)
+                    CopyFileItemIntoCustomCheckbox(item, box);
             }
             else
             {

@@ -102,7 +102,8 @@ namespace GarlaTia
     /// <summary>
     /// The reader only moves forward, so elements must be read in the same order SavePreferences
     /// writes them. If one element is absent, ReadToFollowing runs to the end of the file and every
-    /// later element also keeps its default.
+    /// later element also keeps its default. The positions, left out when null, are read only where
+    /// they come next, so their absence does not lose what follows.
     /// </summary>
     bool LoadPreferences()
     {
@@ -153,7 +154,7 @@ namespace GarlaTia
 
       // Window Positions
       this.WindowPosition = null;
-      if (xmlReader.ReadToFollowing(kstrXMLWindowPositionsElement))
+      if (xmlReader.IsStartElement(kstrXMLWindowPositionsElement))
       {
         string positions = xmlReader.ReadElementString();
         string[] stringDelimiter = { "," };
@@ -173,7 +174,7 @@ namespace GarlaTia
 
       // Pill Positions
       this.PillPosition = null;
-      if (xmlReader.ReadToFollowing(kstrXMLPillPositionsElement))
+      if (xmlReader.IsStartElement(kstrXMLPillPositionsElement))
       {
         string positions = xmlReader.ReadElementString();
         string[] stringDelimiter = { "," };

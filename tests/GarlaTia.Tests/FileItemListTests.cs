@@ -71,5 +71,25 @@ namespace GarlaTia.Tests
             Assert.Equal(new[] { "new.txt", "last.txt" }, created);
             Assert.Equal(new[] { "new.txt" }, removed);
         }
+
+        [Fact]
+        public void ListCanBeReadWhileTheWatcherAdds()
+        {
+            string folder = TestFolders.NewFolder();
+            FileItemList list = new FileItemList(folder);
+            list.EnableRaisingEvents(true);
+
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                for (int i = 0; i < 300; i++)
+                    File.WriteAllText(Path.Combine(folder, i + ".txt"), "x");
+            });
+
+            // Reads as the program's window and devices do, on other threads than the watcher's.
+            DateTime deadline = DateTime.Now.AddSeconds(10);
+            while (list.GetFileItemListClone().Count < 300 && DateTime.Now < deadline)
+                list.GetFileItemByName("none.txt", false);
+            Assert.Equal(300, list.GetLength());
+        }
     }
 }

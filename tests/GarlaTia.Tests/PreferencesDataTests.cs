@@ -75,6 +75,17 @@ namespace GarlaTia.Tests
 
             Assert.Null(read.WindowPosition);
             Assert.Null(read.PillPosition);
+
+            // What follows a missing window position is still read.
+            read.PillPosition = new[] { 5, 6 };
+            read.PillExpanded = false;
+            read.SavePreferences();
+
+            read = new PreferencesData();
+
+            Assert.Null(read.WindowPosition);
+            Assert.Equal(new[] { 5, 6 }, read.PillPosition);
+            Assert.False(read.PillExpanded);
         }
     }
 }
