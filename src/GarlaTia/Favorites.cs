@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.IO;
-using Microsoft.Win32;
-using System.Windows;
-using Forms = System.Windows.Forms;
 
 namespace GarlaTia
 {

@@ -4,13 +4,9 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Collections.Generic;
 using System.Windows;
-using System.Windows.Media.Media3D;
-using System.Windows.Shapes;
 using System.IO;
 using System.Text;
 using Forms = System.Windows.Forms;
-using System.Linq;
-using Microsoft.Win32;
 
 namespace GarlaTia
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Windows;
 using System.Diagnostics;
 
 using WshShellClass = IWshRuntimeLibrary.WshShellClass;

@@ -1,9 +1,4 @@
 using System;
-using System.Windows;
-using System.Collections.Generic;
-using System.Windows.Controls;
-using System.Reflection.Emit;
-using System.Windows.Resources;
 
 namespace GarlaTia
 {
