@@ -78,10 +78,10 @@ namespace GarlaTia
       set { mExists = value; }
     }
 
-    public FileItem(string filename, string anonymousename, string neosource, bool available, bool exists)
+    public FileItem(string filename, string anonymousname, string neosource, bool available, bool exists)
     {
       this.Filename = filename;
-      this.AnonymousName = anonymousename;
+      this.AnonymousName = anonymousname;
       this.NEOSource = neosource;
       this.IsAvailable = available;
       this.Exists = exists; //just this file on host, not across peers

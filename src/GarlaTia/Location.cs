@@ -71,14 +71,14 @@ namespace GarlaTia
         public void Deserialize(string inString)
         {
             // Anything other than exactly three fields is ignored and leaves the record unchanged.
-            string[] _data = inString.Split(new string[] { "\t" }, StringSplitOptions.None);
-            if (_data.Length == 3)
+            string[] fields = inString.Split(new string[] { "\t" }, StringSplitOptions.None);
+            if (fields.Length == 3)
             {
                 // Case-insensitive, so "Folder" and "folder" both parse. An unknown name throws
                 // ArgumentException.
-                this.Kind = (LocationKind)Enum.Parse(typeof(LocationKind), _data[0], true);
-                this.Name = _data[1];
-                this.Path = _data[2];
+                this.Kind = (LocationKind)Enum.Parse(typeof(LocationKind), fields[0], true);
+                this.Name = fields[1];
+                this.Path = fields[2];
             }
         }
 

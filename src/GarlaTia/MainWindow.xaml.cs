@@ -39,11 +39,11 @@ namespace GarlaTia
             Window host = (Window)d;
             // The native handle exists only once the window has been shown. Before that it is
             // IntPtr.Zero.
-            IntPtr niaIconHandle = new System.Windows.Interop.WindowInteropHelper(host).Handle;
-            Rect niaIconRect = (Rect)e.NewValue;
+            IntPtr windowHandle = new System.Windows.Interop.WindowInteropHelper(host).Handle;
+            Rect windowRect = (Rect)e.NewValue;
             // The rectangle is passed as is, in pixels. Fractions are truncated, so X 10.7 becomes
             // 10.
-            MoveWindow(niaIconHandle, (int)niaIconRect.X, (int)niaIconRect.Y, (int)niaIconRect.Width, (int)niaIconRect.Height, true);
+            MoveWindow(windowHandle, (int)windowRect.X, (int)windowRect.Y, (int)windowRect.Width, (int)windowRect.Height, true);
 
         }
 
@@ -118,8 +118,8 @@ namespace GarlaTia
 
         #region Variables Necessary For Resizing.
 
-        double IntialMaxScreenWidth;
-        double IntialMaxScreenHeight;
+        double InitialMaxScreenWidth;
+        double InitialMaxScreenHeight;
 
         private BitmapImage imMaximizeDefault;
         private BitmapImage imMaximizeNoFocus;
@@ -203,8 +203,8 @@ namespace GarlaTia
 
             // Captures the XAML maximum size before UpdateMaxScreenSize can overwrite it. The else
             // branch of UpdateMaxScreenSize restores these values.
-            this.IntialMaxScreenWidth = this.MaxWidth;
-            this.IntialMaxScreenHeight = this.MaxHeight;
+            this.InitialMaxScreenWidth = this.MaxWidth;
+            this.InitialMaxScreenHeight = this.MaxHeight;
             UpdateMaxScreenSize();
         }
 
@@ -1212,7 +1212,7 @@ namespace GarlaTia
 
             if (!(bool)check)
             {
-                bool? currentStatus = this.RecievedFileCheckAllStatus();
+                bool? currentStatus = this.ReceivedFileCheckAllStatus();
 
                 if (currentStatus == null)
                     check = true;
@@ -1235,7 +1235,7 @@ namespace GarlaTia
 
         private void UpdateReceivedFileCheckAllStatus()
         {
-            this.chkReceivedFilesSelectAll.IsChecked = this.RecievedFileCheckAllStatus();
+            this.chkReceivedFilesSelectAll.IsChecked = this.ReceivedFileCheckAllStatus();
         }
 
         /// <summary>
@@ -1243,7 +1243,7 @@ namespace GarlaTia
         /// null as soon as two items differ. For example, [true, true] gives true, [true, false]
         /// gives null and [false, false] gives false.
         /// </summary>
-        private bool? RecievedFileCheckAllStatus()
+        private bool? ReceivedFileCheckAllStatus()
         {
             bool? retVal = false;
 
@@ -1281,7 +1281,7 @@ namespace GarlaTia
             lstPickupFiles.Items.Clear();
 
             // Built the same way as the received list, but its boxes keep the availability column.
-            List<FileItem> pickupFiles = uxHandler.GePickupFilesList();
+            List<FileItem> pickupFiles = uxHandler.GetPickupFilesList();
 
             foreach (FileItem item in pickupFiles)
             {
@@ -1412,7 +1412,7 @@ namespace GarlaTia
         }
 
         /// <summary>
-        /// Same rule as RecievedFileCheckAllStatus: false when empty, the shared state, or null
+        /// Same rule as ReceivedFileCheckAllStatus: false when empty, the shared state, or null
         /// when mixed.
         /// </summary>
         private bool? PickupFilesCheckAllStatus()
@@ -2013,8 +2013,8 @@ namespace GarlaTia
             }
             else
             {
-                this.MaxHeight = this.IntialMaxScreenHeight;
-                this.MaxWidth = this.IntialMaxScreenWidth;
+                this.MaxHeight = this.InitialMaxScreenHeight;
+                this.MaxWidth = this.InitialMaxScreenWidth;
             }
         }
 

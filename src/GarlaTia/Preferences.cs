@@ -154,7 +154,7 @@ namespace GarlaTia
             this.numericUpDownDelay.TabIndex = 7;
             this.numericUpDownDelay.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
             this.numericUpDownDelay.Value = 10;
-            this.numericUpDownDelay.ValueChanged += new System.EventHandler(this.numericUpDown1_ValueChanged);
+            this.numericUpDownDelay.ValueChanged += new System.EventHandler(this.numericUpDownDelay_ValueChanged);
             // 
             // label2
             // 
@@ -310,7 +310,7 @@ namespace GarlaTia
             this.Close();
         }
 
-        private void numericUpDown1_ValueChanged(object sender, EventArgs e)
+        private void numericUpDownDelay_ValueChanged(object sender, EventArgs e)
         {
 
         }

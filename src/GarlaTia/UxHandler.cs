@@ -127,7 +127,7 @@ namespace GarlaTia
             return preferences.PillExpanded;
         }
 
-        public List<FileItem> GePickupFilesList()
+        public List<FileItem> GetPickupFilesList()
         {
             return pickupFileList.GetFileItemListClone();
         }

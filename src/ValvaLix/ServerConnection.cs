@@ -737,16 +737,16 @@ namespace ValvaLix
             mReceivingSocket = mSocket;
             try
             {
-                SocketStateObject aSOSO = new SocketStateObject(mSocket,
+                SocketStateObject aStateObj = new SocketStateObject(mSocket,
                     kDefaultReadBufferSize, this);
 
                 SocketError aOutError = System.Net.Sockets.SocketError.SocketError;
 
-                mSocket.BeginReceive(aSOSO.mBuffer, 0,
+                mSocket.BeginReceive(aStateObj.mBuffer, 0,
                     ServerConnection.kDefaultReadBufferSize,
                     SocketFlags.None,
                     out aOutError,
-                    new AsyncCallback(DataReceiveCallback), aSOSO);
+                    new AsyncCallback(DataReceiveCallback), aStateObj);
             }
             catch (Exception)
             {
