@@ -26,7 +26,7 @@ namespace GarlaTia
         #region properties
         public bool FileIsAvailable
         {
-            get { if (fileAvailableState == available_state.asAvailable) return true; else return false; }
+            get { return fileAvailableState == available_state.asAvailable; }
             set {
                 if (value == true) fileAvailableState = available_state.asAvailable; else fileAvailableState = available_state.asUnAvailable;
                 UpdateAvailableGraphic();
@@ -35,7 +35,7 @@ namespace GarlaTia
 
         public bool FileExists
         {
-            get { if (fileAvailableState == available_state.asFileMissing) return false; else return true; }
+            get { return fileAvailableState != available_state.asFileMissing; }
             // Setting true does not clear the missing state; only FileIsAvailable moves it back to
             // a shared or not shared state.
             set { if (value == false) fileAvailableState = available_state.asFileMissing; UpdateAvailableGraphic(); }
@@ -50,11 +50,9 @@ namespace GarlaTia
             }
             set
             {
-                String newValue = value;
                 // WPF Label treats a single underscore as an access key marker, so each one is
                 // doubled to show the name as written; the getter returns the doubled text.
-                newValue = newValue.Replace("_", "__");
-                FileDropName.Content = newValue;
+                FileDropName.Content = value.Replace("_", "__");
 
             }
         }
@@ -75,8 +73,7 @@ namespace GarlaTia
         {
             // Column 4 holds btnFileAvailable; a zero width hides it while keeping the other
             // columns in place.
-            GridLength gl = new GridLength(0);
-            TheGrid.ColumnDefinitions[4].Width = gl;
+            TheGrid.ColumnDefinitions[4].Width = new GridLength(0);
         }
 
         private void UpdateAvailableGraphic()

@@ -52,7 +52,7 @@ namespace GarlaTia
         public bool IsDrag = false;
         public bool PillStateExpanded
         {
-            get { return GarlaTiaPillState == pill_state.psExpanded ? true : false; }
+            get { return GarlaTiaPillState == pill_state.psExpanded; }
             set
             {
                 if (value)
@@ -588,7 +588,7 @@ namespace GarlaTia
                 }
                 else if ((dbCurrentScreenX < SystemParameters.FullPrimaryScreenWidth) && (dbFullOpenPillEndLocation > (SystemParameters.FullPrimaryScreenWidth)))
                 {
-                    padAnimation.From = dbCurrentScreenX - dbNeededPadPrimaryScreenPill; ;
+                    padAnimation.From = dbCurrentScreenX - dbNeededPadPrimaryScreenPill;
                     padAnimation.To = 0;
                     padAnimation.Duration = TimeSpan.FromMilliseconds(dbAnimateDuration);
                     windowAnimation.From = dbCurrentScreenX;

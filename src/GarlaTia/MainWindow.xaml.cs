@@ -662,7 +662,7 @@ namespace GarlaTia
 
                     // Records whether text was there before the drop. The view is scrolled to the
                     // end only when the drop appends to existing text.
-                    bool hasExistingPickupText = this.uxHandler.PickupZoneText.Length > 0 ? true : false;
+                    bool hasExistingPickupText = this.uxHandler.PickupZoneText.Length > 0;
 
                     // The prompt label is hidden before the drop, so it never overlaps freshly
                     // dropped text.
@@ -913,7 +913,7 @@ namespace GarlaTia
                         bool? isChecked = item.IsChecked;
                         // Only an explicit true counts. Unchecked and indeterminate items are left
                         // out.
-                        bool isItemChecked = (isChecked == true? true: false) && isChecked.HasValue;
+                        bool isItemChecked = isChecked == true;
                         if (isItemChecked)
                         {
                             fileIds.Add(item.Id);
@@ -975,7 +975,7 @@ namespace GarlaTia
                 // The header state stands in for "at least one item is checked". True means all
                 // are checked, null means some are. False means none, so there is nothing to
                 // remove.
-                bool canRemoveFiles = (lstReceivedFiles.Items.Count != 0 && (fileCheckAllStatus == true || fileCheckAllStatus == null)) ? true : false;
+                bool canRemoveFiles = lstReceivedFiles.Items.Count != 0 && (fileCheckAllStatus == true || fileCheckAllStatus == null);
                 if (canRemoveFiles)
                 {
                     this.Cursor = System.Windows.Input.Cursors.Wait;
@@ -984,7 +984,7 @@ namespace GarlaTia
                     foreach (CustomCheckBox item in this.lstReceivedFiles.Items)
                     {
                         bool? isChecked = item.IsChecked;
-                        bool isItemChecked = (isChecked == true ? true : false) && isChecked.HasValue;
+                        bool isItemChecked = isChecked == true;
                         if (isItemChecked)
                         {
                             fileIds.Add(item.Id);
@@ -1501,7 +1501,7 @@ namespace GarlaTia
                 bool? fileCheckAllStatus = this.chkPickupFilesSelectAll.IsChecked;
                 // Same header rule as for received files. False, including an empty list, means
                 // nothing is checked to remove.
-                bool canRemoveFiles = (lstPickupFiles.Items.Count != 0 && (fileCheckAllStatus == true || fileCheckAllStatus == null)) ? true : false;
+                bool canRemoveFiles = lstPickupFiles.Items.Count != 0 && (fileCheckAllStatus == true || fileCheckAllStatus == null);
                 if (canRemoveFiles)
                 {
                     this.Cursor = System.Windows.Input.Cursors.Wait;
@@ -1510,7 +1510,7 @@ namespace GarlaTia
                     foreach (CustomCheckBox item in this.lstPickupFiles.Items)
                     {
                         bool? isChecked = item.IsChecked;
-                        bool isItemChecked = (isChecked == true ? true : false) && isChecked.HasValue;
+                        bool isItemChecked = isChecked == true;
                         if (isItemChecked)
                         {
                             fileIds.Add(item.Id);

@@ -165,8 +165,7 @@ namespace ValvaLix
                 {
                     //clean up the excess
                     int fullLength = enc.GetByteCount(inMessage);
-                    byte[] fullBytes = new byte[fullLength];
-                    fullBytes = enc.GetBytes(inMessage);
+                    byte[] fullBytes = enc.GetBytes(inMessage);
                     // The body starts after the header's bytes, which may be more than its
                     // characters.
                     j = enc.GetByteCount(inMessage.Substring(0, splitIndex + 4));
@@ -194,8 +193,7 @@ namespace ValvaLix
                 int messageLength = enc.GetByteCount(inMessage);
                 if (messageLength > j)
                 {
-                    byte[] fullBytes = new byte[messageLength];
-                    fullBytes = enc.GetBytes(inMessage);
+                    byte[] fullBytes = enc.GetBytes(inMessage);
                     responseRemainder = enc.GetString(fullBytes, j, messageLength - j);
                 }
             }

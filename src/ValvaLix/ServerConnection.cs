@@ -517,8 +517,7 @@ namespace ValvaLix
             //---------------------------------
             //> Connect Default
             //---------------------------------
-            bool success = false;
-            success = this.ConnectDefault();
+            bool success = this.ConnectDefault();
 
             if (!success)
             {
@@ -937,7 +936,6 @@ namespace ValvaLix
             //> Prepare data to send
             //---------------------------
             Encoding aEncoder = System.Text.Encoding.UTF8;
-            aEncoder.GetByteCount(inData);
             byte[] aBytes = aEncoder.GetBytes(inData);
 
             //---------------------------
@@ -1010,7 +1008,6 @@ namespace ValvaLix
                     if (aOutgoingMessage != null && aOutgoingMessage.Length > 0)
                     {
                         Encoding aEncoder = System.Text.Encoding.UTF8;
-                        aEncoder.GetByteCount(aOutgoingMessage);
                         byte[] aBytes = aEncoder.GetBytes(aOutgoingMessage);
                         //=====================================
                         SocketError aOutError;
